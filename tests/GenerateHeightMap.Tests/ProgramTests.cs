@@ -98,6 +98,7 @@ namespace GenerateHeightmap2.Tests
                 terminal.Type(answer);
                 terminal.WaitFor(error, errors + 1);
                 terminal.WaitFor(question, asked + 1);
+                // after the last bad answer to a question, the good one
                 if (answer == text) terminal.Type(image);
                 if (answer == "ff0000/1.5") terminal.Type(Pairs);
             }
