@@ -50,7 +50,7 @@ namespace GenerateHeightmap2.Tests
 
         private string Tmux(params string[] args)
         {
-            var start = new ProcessStartInfo("tmux") { RedirectStandardOutput = true, RedirectStandardError = true };
+            var start = new ProcessStartInfo("tmux") { RedirectStandardOutput = true };
             foreach (string arg in new[] { "-L", socket, "-u" }.Concat(args)) start.ArgumentList.Add(arg);
             using var process = Process.Start(start);
             string output = process.StandardOutput.ReadToEnd();
