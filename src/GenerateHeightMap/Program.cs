@@ -207,7 +207,7 @@ namespace GenerateHeightmap2
                                 }
                             }
 
-
+                            elevationDatas[x, y] = 32767;
                             for (int z = 0; z < colors.Count - 1; z++)
                             {
                                 if (IsBetween(pxR, colors[z].R, colors[z + 1].R) && IsBetween(pxG, colors[z].G, colors[z + 1].G) && IsBetween(pxB, colors[z].B, colors[z + 1].B))

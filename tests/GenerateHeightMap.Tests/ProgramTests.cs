@@ -50,6 +50,7 @@ namespace GenerateHeightmap2.Tests
             Assert.Contains("続けて生成しますか？[y/n]n\n[exit 0]", terminal.Screen);
         }
 
+        // 0000ff lies in no entered segment, so it is left out like white.
         [Fact]
         public void Generate_writes_the_vertices_and_faces_of_the_coloured_pixels()
         {
@@ -66,9 +67,9 @@ namespace GenerateHeightmap2.Tests
             {
                 "v 0 0 0", "v 10 50.196083 0", "v 20 100 0", "v 30 149.80392 0",
                 "v 0 200 10", "v 20 0 10", "v 30 100 10",
-                "v 0 0 20", "v 10 200 20", "v 20 25.098042 20", "v 30 0 20",
+                "v 0 0 20", "v 10 200 20", "v 20 25.098042 20",
                 "f 1 5 2", "f 2 6 3", "f 3 6 4", "f 4 6 7",
-                "f 5 8 9", "f 9 10 6", "f 6 10 7", "f 7 10 11",
+                "f 5 8 9", "f 9 10 6", "f 6 10 7",
             }, File.ReadAllLines(image + ".obj").Where(line => !line.StartsWith("#")));
         }
 
