@@ -101,7 +101,7 @@ namespace GenerateHeightmap2
                         )
                     {
                         colors.Add(GenerateColorFromHexDigit(colorElevationRelation.Split('/')[0]));
-                        elevations.Add((float)ok);
+                        elevations.Add(ok);
                     }
                     else
                     {
@@ -247,7 +247,7 @@ namespace GenerateHeightmap2
                         }
 
 
-                        Console.Write($"標高計算中    | {ProgressStringGenerate((float)(y * bmp.Width + x + 1) / (float)all)} {y * bmp.Width + x + 1}/{all}");
+                        Console.Write($"標高計算中    | {ProgressStringGenerate((float)(y * bmp.Width + x + 1) / all)} {y * bmp.Width + x + 1}/{all}");
                         Console.SetCursorPosition(0, Console.CursorTop);
                     }
                 }
@@ -262,7 +262,7 @@ namespace GenerateHeightmap2
 
 
 
-            Console.Write($"標高計算済    | ##################################################");
+            Console.Write("標高計算済    | ##################################################");
             Console.WriteLine();
 
 
@@ -292,7 +292,7 @@ namespace GenerateHeightmap2
                         exIds[x,y] = currentIndex;
                         currentIndex++;
                     }
-                    Console.Write($"頂点座標出力中| {ProgressStringGenerate((float)(y * bmp.Width + x + 1) / (float)all)} {y * bmp.Width + x + 1}/{all.ToString()} [vertrix:{currentIndex.ToString()}]");
+                    Console.Write($"頂点座標出力中| {ProgressStringGenerate((float)(y * bmp.Width + x + 1) / all)} {y * bmp.Width + x + 1}/{all} [vertrix:{currentIndex}]");
                     Console.SetCursorPosition(0, Console.CursorTop);
                 }
             }
@@ -301,7 +301,7 @@ namespace GenerateHeightmap2
 
 
 
-            Console.Write($"頂点座標出力済| ##################################################");
+            Console.Write("頂点座標出力済| ##################################################");
             Console.WriteLine();
 
 
@@ -309,7 +309,7 @@ namespace GenerateHeightmap2
 
 
 
-            Console.Write($"ポリゴン出力中| -------------------------------------------------- " + 0.ToString() + "/" + polygonAll.ToString());
+            Console.Write($"ポリゴン出力中| -------------------------------------------------- {0}/{polygonAll}");
             Console.SetCursorPosition(0, Console.CursorTop);
             for (int y = 0; y < bmp.Height - 1; y++)
             {
@@ -360,7 +360,7 @@ namespace GenerateHeightmap2
                 }
             }
 
-            Console.Write($"ポリゴン出力済| ##################################################");
+            Console.Write("ポリゴン出力済| ##################################################");
             Console.WriteLine();
 
             Console.WriteLine("出力が完了しました！");
@@ -457,7 +457,7 @@ namespace GenerateHeightmap2
             }
             else
             {
-                return ((float)target - (float)left) / ((float)right - (float)left);
+                return ((float)target - left) / ((float)right - left);
             }
         }
 
