@@ -21,7 +21,7 @@ namespace GenerateHeightmap2
             Console.WriteLine();
             Console.WriteLine();
 
-            for (bool flag = true; flag; flag = Master()) ;
+            while (Master()) ;
 
 
             Environment.Exit(0);
@@ -379,9 +379,8 @@ namespace GenerateHeightmap2
                 if (key != ConsoleKey.Enter) Console.WriteLine();
             }
             while (key != ConsoleKey.Y && key != ConsoleKey.N);
-            bool isContinue = key == ConsoleKey.Y;
 
-            return isContinue;
+            return key == ConsoleKey.Y;
                 
         }
 
