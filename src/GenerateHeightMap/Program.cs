@@ -185,7 +185,7 @@ namespace GenerateHeightmap2
                         if(pxR == 255 && pxG == 255 && pxB == 255)
                         {
                             // nothing...
-                            elevationDatas[x, y] = 32767;
+                            elevationDatas[x, y] = short.MaxValue;
                         }
                         else
                         {
@@ -207,7 +207,7 @@ namespace GenerateHeightmap2
                                 }
                             }
 
-                            elevationDatas[x, y] = 32767;
+                            elevationDatas[x, y] = short.MaxValue;
                             for (int z = 0; z < colors.Count - 1; z++)
                             {
                                 if (IsBetween(pxR, colors[z].R, colors[z + 1].R) && IsBetween(pxG, colors[z].G, colors[z + 1].G) && IsBetween(pxB, colors[z].B, colors[z + 1].B))
@@ -286,7 +286,7 @@ namespace GenerateHeightmap2
                 for (int x = 0; x < bmp.Width; x++)
                 {
                     float elevationValue = elevationDatas[x,y];
-                    if(elevationValue != 32767)
+                    if(elevationValue != short.MaxValue)
                     {
                         sw.WriteLine("v " + (x * perPx).ToString() + " " + elevationValue.ToString() + " " + (y * perPx).ToString());
                         exIds[x,y] = currentIndex;
