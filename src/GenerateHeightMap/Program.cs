@@ -32,7 +32,7 @@ namespace GenerateHeightmap2
         {
             string imgPath;
 
-            List<string> avalibleExtensions = new List<string>() { ".png", ".jpeg", ".jpg", ".bmp"};
+            List<string> availableExtensions = new List<string>() { ".png", ".jpeg", ".jpg", ".bmp"};
 
             do
             {
@@ -47,7 +47,7 @@ namespace GenerateHeightmap2
                     Console.ResetColor();
                     continue;
                 }
-                if (!avalibleExtensions.Contains(Path.GetExtension(imgPath).ToLower()))
+                if (!availableExtensions.Contains(Path.GetExtension(imgPath).ToLower()))
                 {
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.BackgroundColor = ConsoleColor.White;
@@ -97,11 +97,11 @@ namespace GenerateHeightmap2
                     }
                     if(IsHexDigit(colorElevationRelation.Split('/')[0]) 
                         && colorElevationRelation.Split('/')[0].Length == 6 
-                        && int.TryParse(colorElevationRelation.Split('/')[1],out var ok)
+                        && int.TryParse(colorElevationRelation.Split('/')[1],out var elevation)
                         )
                     {
                         colors.Add(GenerateColorFromHexDigit(colorElevationRelation.Split('/')[0]));
-                        elevations.Add(ok);
+                        elevations.Add(elevation);
                     }
                     else
                     {
