@@ -215,22 +215,22 @@ namespace GenerateHeightmap2
                                     float m = 0;
                                     int c = 0;
 
-                                    float delta1 = CalculateDelta(pxR, colors[z].R, colors[z + 1].R);
-                                    if(delta1 != -1)
+                                    float deltaR = CalculateDelta(pxR, colors[z].R, colors[z + 1].R);
+                                    if(deltaR != -1)
                                     {
-                                        m += delta1;
+                                        m += deltaR;
                                         c++;
                                     }
-                                    float delta2 = CalculateDelta(pxG, colors[z].G, colors[z + 1].G);
-                                    if (delta2 != -1)
+                                    float deltaG = CalculateDelta(pxG, colors[z].G, colors[z + 1].G);
+                                    if (deltaG != -1)
                                     {
-                                        m += delta2;
+                                        m += deltaG;
                                         c++;
                                     }
-                                    float delta3 = CalculateDelta(pxB, colors[z].B, colors[z + 1].B);
-                                    if (delta3 != -1)
+                                    float deltaB = CalculateDelta(pxB, colors[z].B, colors[z + 1].B);
+                                    if (deltaB != -1)
                                     {
-                                        m += delta3;
+                                        m += deltaB;
                                         c++;
                                     }
                                     float x_m = c == 0 ? 0 : m / c;
