@@ -315,43 +315,43 @@ namespace GenerateHeightmap2
             {
                 for (int x = 0; x < bmp.Width - 1; x++)
                 {
-                    string stxt = "";
+                    string facesText = "";
                     if (exIds[x, y] == 0)
                     {
                         if(exIds[x, y + 1] != 0 && exIds[x + 1, y] != 0 && exIds[x + 1, y + 1] != 0)
                         {
-                            stxt = $"{exIds[x, y + 1]},{exIds[x + 1, y + 1]},{exIds[x + 1, y]}";
+                            facesText = $"{exIds[x, y + 1]},{exIds[x + 1, y + 1]},{exIds[x + 1, y]}";
                         }
                     }
                     else if(exIds[x, y + 1] == 0)
                     {
                         if(exIds[x + 1, y] != 0 && exIds[x + 1, y + 1] != 0)
                         {
-                            stxt = $"{exIds[x, y]},{exIds[x + 1, y + 1]},{exIds[x + 1, y]}";
+                            facesText = $"{exIds[x, y]},{exIds[x + 1, y + 1]},{exIds[x + 1, y]}";
                         }
                     }
                     else if(exIds[x + 1, y] == 0)
                     {
                         if(exIds[x + 1, y + 1] != 0)
                         {
-                            stxt = $"{exIds[x, y]},{exIds[x, y + 1]},{exIds[x + 1, y + 1]}";
+                            facesText = $"{exIds[x, y]},{exIds[x, y + 1]},{exIds[x + 1, y + 1]}";
                         }
                     }
                     else if(exIds[x + 1, y + 1] == 0)
                     {
-                        stxt = $"{exIds[x, y]},{exIds[x, y + 1]},{exIds[x + 1, y]}";
+                        facesText = $"{exIds[x, y]},{exIds[x, y + 1]},{exIds[x + 1, y]}";
                     }
                     else
                     {
-                        stxt = $"{exIds[x, y]},{exIds[x, y + 1]},{exIds[x + 1, y]} {exIds[x + 1, y]},{exIds[x, y + 1]},{exIds[x + 1, y + 1]}"; 
+                        facesText = $"{exIds[x, y]},{exIds[x, y + 1]},{exIds[x + 1, y]} {exIds[x + 1, y]},{exIds[x, y + 1]},{exIds[x + 1, y + 1]}"; 
                     }
 
-                    if(!string.IsNullOrEmpty(stxt))
+                    if(!string.IsNullOrEmpty(facesText))
                     {
-                        string[] wsTxt = stxt.Split(' ');
-                        foreach (string w in wsTxt)
+                        string[] faceTexts = facesText.Split(' ');
+                        foreach (string faceText in faceTexts)
                         {
-                            sw.WriteLine("f " + w.Split(',')[0] + " " + w.Split(',')[1] + " " + w.Split(',')[2]);
+                            sw.WriteLine("f " + faceText.Split(',')[0] + " " + faceText.Split(',')[1] + " " + faceText.Split(',')[2]);
                         }
                     }
 
